@@ -71,6 +71,7 @@ namespace PingMod
         private const float PODIUM_RADIUS = 3f;
         private const float GATE_MARGIN = 2f;        // world-space player-to-gate distance
         public static float GateRange => 5f;
+        public static bool RequirePaired => true;
 
         // Window opacity factor from the config slider.
         public static float WindowAlpha => WindowOpacity?.Value ?? 0.78f;
@@ -775,6 +776,33 @@ namespace PingMod
                 if (f != null) return f;
             }
             return null;
+        }
+
+        // Diagnostic: logs the proto's icon sprite (iconSprite
+        // property or field) and its texture data.
+        internal static void LogIcon(string label, object proto, string path)
+        {
+            if (proto == null) return;
+            PropertyInfo sp = proto.GetType().GetProperty("iconSprite",
+                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            // The field is only searched for when no property of that name exists.
+            FieldInfo sf = sp == null ? FindField(proto.GetType(), "iconSprite") : null;
+            Sprite v = null;
+            try
+            {
+                if (sp != null) v = sp.GetValue(proto, null) as Sprite;
+                else if (sf != null) v = sf.GetValue(proto) as Sprite;
+            }
+            catch (Exception ex)
+            {
+                Log.LogWarning("PING icon: reading the sprite failed: " + ex.Message);
+            }
+            string ti = "-";
+            if (v != null && v.texture != null)
+                ti = v.texture.width + "x" + v.texture.height + ", format "
+                   + v.texture.format + ", mips " + v.texture.mipmapCount + ", rect " + v.rect;
+            Log.LogInfo("PING icon [" + label + "]: path='" + path + "', member found=" + (sp != null || sf != null)
+                + ", sprite=" + (v != null ? v.name : "null") + ", texture=" + ti + ".");
         }
 
         /// <summary>Best-effort field assignment via reflection; a missing field is silently skipped.</summary>

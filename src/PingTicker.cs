@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PingMod
 {
-    public static class PingTicker
+    public static partial class PingTicker
     {
         private const double UnitsPerLightYear = 2.400000e6;
         private const double MinimumCostJoules = 192000000.0;
@@ -40,6 +40,7 @@ namespace PingMod
             AllPortals.Clear();
             LastSyncTick.Clear();
             decommissioned.Clear();
+            batchLogged = false;
             pendingPlanetId = 0;
             recipeChecked = false;
         }
@@ -324,6 +325,7 @@ namespace PingMod
                     AllPortals[key] = portal;
                     PingPlugin.Log.LogInfo(string.Format(
                         "PING portal registered: planet {0}, entityId {1}.", planetId, entityId));
+                    LogRenderBatch();
                 }
 
                 portal.localPos = pool[entityId].pos;

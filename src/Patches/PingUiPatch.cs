@@ -36,9 +36,9 @@ namespace PingMod.Patches
                         return;
                     }
                 }
-                // A non-instant close is also requested when nothing was open, so Close must
+                // A close that keeps the inspectee is also requested when nothing was open, so Close must
                 // accept being called on an already closed window.
-                UI.PingTargetWindow.Close(instant: false);
+                UI.PingTargetWindow.Close(clearInspect: false);
             }
             catch (Exception e)
             {
@@ -48,7 +48,7 @@ namespace PingMod.Patches
 
         public static void ShutAllPostfix()
         {
-            UI.PingTargetWindow.Close(instant: false);
+            UI.PingTargetWindow.Close(clearInspect: false);
         }
 
         public static void UpdatePostfix()
