@@ -188,7 +188,7 @@ public static class GameLoader
         Model(45, "Entities/Prefabs/wind-turbine", false, 0, 0);
         Model(46, "Entities/Prefabs/accumulator", true, 0, 1800000000);
         Model(47, "Entities/Prefabs/accumulator-full", true, 1800000000, 1800000000);
-        LDB.recipes.Add(new RecipeProto { ID = 76, name = "Accumulator", Type = ERecipeType.Assemble, GridIndex = 2307, Results = new[] { 2206 }, ResultCounts = new[] { 1 } });
+        LDB.recipes.Add(new RecipeProto { ID = 76, name = "Accumulator", IconPath = "Icons/ItemRecipe/2206", Type = ERecipeType.Assemble, GridIndex = 2307, Results = new[] { 2206 }, ResultCounts = new[] { 1 } });
         LDB.techs.Add(new TechProto { ID = 1512, name = "Energy storage", UnlockRecipes = new[] { 76 } });
     }
 
@@ -217,7 +217,7 @@ public static class GameLoader
         foreach (string texture in new[] { "_MainTex", "_NormalTex", "_MS_Tex", "_EmissionTex", "_JitterMap" })
             material.SetTexture(texture, new Texture2D(512, 512) { name = prefabPath + texture });
         material.SetFloat("_CullMode", 2f);
-        prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-2, 0, -2), new Vector3(2, 0, -2), new Vector3(2, 5, 2), new Vector3(-2, 5, 2) } };
+        prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { new Vector3(-2, 0, -2), new Vector3(2, 0, -2), new Vector3(2, 5, 2), new Vector3(-2, 5, 2) }, subMeshCount = 1 };
         prefab.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
         Resources.assets[prefabPath] = prefab;
     }
