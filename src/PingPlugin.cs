@@ -77,7 +77,6 @@ namespace PingMod
         private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
         public static float GateRange { get { return 5f; } }
-        public static bool RequirePaired { get { return true; } }
         /// <summary>
         /// Each of these getters falls back to the config default when the entry is not bound yet,
         /// so they can be read before BindConfig has run.
@@ -821,33 +820,6 @@ namespace PingMod
                 if (f != null) return f;
             }
             return null;
-        }
-
-        // Diagnostic: logs the proto's icon sprite (iconSprite
-        // property or field) and its texture data.
-        internal static void LogIcon(string label, object proto, string path)
-        {
-            if (proto == null) return;
-            PropertyInfo sp = proto.GetType().GetProperty("iconSprite",
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            // The field is only searched for when no property of that name exists.
-            FieldInfo sf = sp == null ? FindField(proto.GetType(), "iconSprite") : null;
-            Sprite v = null;
-            try
-            {
-                if (sp != null) v = sp.GetValue(proto, null) as Sprite;
-                else if (sf != null) v = sf.GetValue(proto) as Sprite;
-            }
-            catch (Exception ex)
-            {
-                Log.LogWarning("PING icon: reading the sprite failed: " + ex.Message);
-            }
-            string ti = "-";
-            if (v != null && v.texture != null)
-                ti = v.texture.width + "x" + v.texture.height + ", format "
-                   + v.texture.format + ", mips " + v.texture.mipmapCount + ", rect " + v.rect;
-            Log.LogInfo("PING icon [" + label + "]: path='" + path + "', member found=" + (sp != null || sf != null)
-                + ", sprite=" + (v != null ? v.name : "null") + ", texture=" + ti + ".");
         }
 
         static void TrySetField(object target, object value, params string[] names)
