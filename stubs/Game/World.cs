@@ -3,6 +3,7 @@
 // the GPU-instancing renderer. Ticked by the host as the game ticks it.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum EObjectType { None = -1, Entity = 0, Prebuild = 1, Vegeta = 2, Vein = 3 }
@@ -177,6 +178,7 @@ public class FactorySystem
     public PlanetFactory factory;
     public long lastTick;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick(long time, bool isActive)
     {
         lastTick = time;
