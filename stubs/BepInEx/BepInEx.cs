@@ -28,11 +28,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-
         public string DependencyGUID;
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
+        public BepInDependency(string guid)
         {
             DependencyGUID = guid;
         }
@@ -84,13 +82,11 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        public string ConfigFilePath;
         // section -> key -> value text, as read from the file
         private readonly Dictionary<string, Dictionary<string, string>> values = new Dictionary<string, Dictionary<string, string>>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             Dictionary<string, string> section = null;
             foreach (string raw in File.ReadAllLines(configPath))
@@ -128,14 +124,12 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T>
     {
-        public readonly T DefaultValue;
         public readonly ConfigDescription Description;
         private T value;
 
         public ConfigEntry(T defaultValue, ConfigDescription description)
         {
             Description = description;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 

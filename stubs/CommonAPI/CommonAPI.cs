@@ -85,7 +85,7 @@ namespace CommonAPI.Systems
         public static ItemProto RegisterItem(int id, string name, string description, string iconPath, int gridIndex)
         {
             CheckLoading();
-            var item = new ItemProto { ID = id, name = name, Name = name, Description = description, IconPath = iconPath, GridIndex = gridIndex, StackSize = 50 };
+            var item = new ItemProto { ID = id, name = name, Description = description, IconPath = iconPath, GridIndex = gridIndex, StackSize = 50 };
             LDB.items.Add(item);
             return item;
         }

@@ -11,7 +11,6 @@ public class Proto
 {
     public int ID;
     public string name;
-    public string Name;
 }
 
 public class ItemProto : Proto
@@ -195,7 +194,7 @@ public static class GameLoader
     private static void Item(int id, string name, int model, int grid, int buildIndex)
     {
         string icon = "Icons/ItemRecipe/" + id;
-        LDB.items.Add(new ItemProto { ID = id, name = name, Name = name, IconPath = icon, GridIndex = grid, StackSize = 50, ModelIndex = model, BuildIndex = buildIndex, DescFields = model > 0 ? new[] { 22, 11, 12, 1 } : null });
+        LDB.items.Add(new ItemProto { ID = id, name = name, IconPath = icon, GridIndex = grid, StackSize = 50, ModelIndex = model, BuildIndex = buildIndex, DescFields = model > 0 ? new[] { 22, 11, 12, 1 } : null });
         Resources.assets[icon] = Sprite.Create(new Texture2D(80, 80) { name = name }, new Rect(0, 0, 80, 80), new Vector2(0.5f, 0.5f));
     }
 

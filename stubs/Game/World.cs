@@ -176,12 +176,11 @@ public class PlanetFactory
 public class FactorySystem
 {
     public PlanetFactory factory;
-    public long lastTick;
 
+    // The factory's own work of the tick is not simulated.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick(long time, bool isActive)
     {
-        lastTick = time;
     }
 }
 
