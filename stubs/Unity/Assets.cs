@@ -142,7 +142,6 @@ namespace UnityEngine
     {
         public static Texture2D blackTexture { get; } = new Texture2D(4, 4) { name = "black" };
         public static Texture2D normalTexture { get; } = new Texture2D(4, 4) { name = "normal" };
-        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4) { name = "white" };
 
         // RGBA32 with a full mip chain, down to 1x1.
         public Texture2D(int width, int height)

@@ -11,7 +11,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
 
         // Listeners run in the order added; a listener added during Invoke waits for the next one.
         public void Invoke()
@@ -25,7 +24,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
 
         // Listeners run in the order added; a listener added during Invoke waits for the next one.
         public void Invoke(T0 arg0)
