@@ -106,7 +106,8 @@ namespace PingMod
         public static long MaxEnergyJoules => (long)((MaxEnergyStoredGJ?.Value ?? 10f) * 1e9);
         /// <summary>
         /// The default 192 MJ gives 1.92e8 J per light year. A 50 LY jump needs 9.6e9 J, which
-        /// still fits in the default 10 GJ capacity. A config value of 0 makes jumps cost nothing.
+        /// still fits in the default 10 GJ capacity. A config value of 0 leaves the 192 MJ minimum
+        /// per jump.
         /// </summary>
         public static double EnergyPerLightYearJoules => (EnergyPerLightYearMJ?.Value ?? 192f) * 1e6;
         /// <summary>
@@ -168,7 +169,7 @@ namespace PingMod
         private static void RegisterProtos()
         {
             // Each step has its own Guard. If the item step fails, PingItem stays null, and the
-            // model, recipe, grid and build-bar steps then return early.
+            // recipe, grid and build-bar steps then return early.
             using (ProtoRegistry.StartModLoad(GUID))
             {
                 Guard("localization", RegisterLocalization);

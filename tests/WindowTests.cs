@@ -178,6 +178,12 @@ namespace PingMod.Tests
                 Frame(1);
                 Assert.Equal("3-14 of 14", Label("count").text);
                 Assert.False(VFInput.inScrollView);
+
+                // The first portal built: its window opens on the empty list and says why.
+                GalaxyData galaxy = PluginFixture.NewGame();
+                Inspect(galaxy.PlanetById(101).factory.BuildEntity(3500, new Vector3(3f, 200f, 0f)));
+                Assert.Empty(Rows());
+                Assert.Equal("No matching planet with a PING portal. Build a portal on the destination planet first.", Label("status").text);
             }
             finally
             {

@@ -409,14 +409,16 @@ namespace PingMod.UI
             filterRange = true;
             filterStar = false;
             scroll = 0;
-            // Setting the text raises onValueChanged and so FiltersChanged before entries are
-            // rebuilt. BuildEntries and ApplyFilters then run again on fresh data.
+            // When the field held text, setting it raises onValueChanged and so FiltersChanged
+            // before entries are rebuilt. BuildEntries and ApplyFilters then run again on fresh
+            // data.
             searchField.text = "";
             BuildEntries();
+            // The status is cleared before the filters run, so an empty list keeps its message.
+            ShowStatus("", false);
             ApplyFilters();
             RefreshFilterButtons();
             RefreshHeader();
-            ShowStatus("", false);
             var fillColor = PanelColor;
             // The configured alpha applies only to the main fill. Glass, border and accents keep
             // their own alpha.
@@ -664,7 +666,7 @@ namespace PingMod.UI
             RefreshScrollBar();
             RefreshTeleportButton();
             // The count uses a 1-based range. Example: scroll 12 with 30 entries shows "13-24 of
-            // 30", and scroll 24 shows "25-30 of 30".
+            // 30", and scroll 18, the last, shows "19-30 of 30".
             countText.text = view.Count == 0
                 ? ""
                 : (scroll + 1) + "-" + Mathf.Min(view.Count, scroll + VisibleRows) + " of " + view.Count;
