@@ -36,8 +36,8 @@ namespace PingMod.Patches
                         return;
                     }
                 }
-                // A close that keeps the inspectee is also requested when nothing was open, so Close must
-                // accept being called on an already closed window.
+                // A close that keeps the inspectee is also requested when nothing was open, so
+                // Close must accept being called on an already closed window.
                 UI.PingTargetWindow.Close(clearInspect: false);
             }
             catch (Exception e)
