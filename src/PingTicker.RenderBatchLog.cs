@@ -8,11 +8,11 @@ namespace PingMod
 {
     public static partial class PingTicker
     {
-        // einmaliges Aktivierungs-Signal (nur Ausgabe, keine Logik dran)
+        // one-time signal (output only, no logic depends on it)
         private static bool batchLogged = false;
 
         // ---------------------------------------------------------------
-        // Render-Batch gegenpruefen. Nur Ausgabe, nichts weiter.
+        // Cross-checks the render batch. Output only, nothing more.
         // ---------------------------------------------------------------
         private static void LogRenderBatch()
         {
@@ -31,14 +31,14 @@ namespace PingMod
                     return;
                 }
 
-                // Icon des PING-Items und des PING-Rezepts gegenpruefen.
+                // Cross-checks the icons of the PING item and the PING recipe.
                 {
                     PingPlugin.LogIcon("item", PingPlugin.PingItem, PingPlugin.PingItem.IconPath);
                     if (PingPlugin.PingRecipe != null)
                         PingPlugin.LogIcon("recipe", PingPlugin.PingRecipe, PingPlugin.PingRecipe.IconPath);
                 }
 
-                // Merkmale des LOD0-Meshes ausgeben.
+                // Logs the features of the LOD0 mesh.
                 if (desc.lodMeshes != null && desc.lodMeshes.Length > 0 && desc.lodMeshes[0] != null)
                 {
                     Mesh slotMesh = desc.lodMeshes[0];
