@@ -311,8 +311,8 @@ namespace PingMod
         {
             // Structure 2206 is tried first. Otherwise the first match in dataArray order is used,
             // and the result is null if nothing matches.
-            ItemProto fallback = LDB.items.Select(REFERENCE_ITEM_ID);
-            if (IsAccumulatorReference(fallback)) return fallback;
+            ItemProto direct = LDB.items.Select(REFERENCE_ITEM_ID);
+            if (IsAccumulatorReference(direct)) return direct;
 
             ItemProto[] all = LDB.items.dataArray;
             if (all == null) return null;
@@ -589,23 +589,23 @@ namespace PingMod
                 // Jitter textures are left as they are.
                 if (lower.Contains("jitter")) continue;
 
-                string reference = null;
+                string key = null;
                 // The first matching rule wins. For this reason, normal and bump names are tested
                 // before "emi", and "ms" or "metal" are tested last.
-                if (name == "_MainTex") reference = "_MainTex";
-                else if (lower.Contains("normal") || lower.Contains("bump")) reference = "_BumpMap";
-                else if (lower.Contains("emi")) reference = "_EmissionMap";
-                else if (lower.Contains("ms") || lower.Contains("metal")) reference = "_MetallicGlossMap";
+                if (name == "_MainTex") key = "_MainTex";
+                else if (lower.Contains("normal") || lower.Contains("bump")) key = "_BumpMap";
+                else if (lower.Contains("emi")) key = "_EmissionMap";
+                else if (lower.Contains("ms") || lower.Contains("metal")) key = "_MetallicGlossMap";
 
-                if (reference == null || !from.HasProperty(reference)) continue;
-                Texture texture = from.GetTexture(reference);
+                if (key == null || !from.HasProperty(key)) continue;
+                Texture texture = from.GetTexture(key);
                 // A missing emission map becomes black, so there is no glow. A missing bump map
                 // becomes the flat normal texture. Any other missing map keeps the target
                 // material's own texture.
                 if (texture == null)
                 {
-                    if (reference == "_EmissionMap") to.SetTexture(name, Texture2D.blackTexture);
-                    else if (reference == "_BumpMap") to.SetTexture(name, Texture2D.normalTexture);
+                    if (key == "_EmissionMap") to.SetTexture(name, Texture2D.blackTexture);
+                    else if (key == "_BumpMap") to.SetTexture(name, Texture2D.normalTexture);
                     continue;
                 }
                 to.SetTexture(name, texture);
@@ -784,26 +784,26 @@ namespace PingMod
         internal static void LogIcon(string label, object proto, string path)
         {
             if (proto == null) return;
-            PropertyInfo sp = proto.GetType().GetProperty("iconSprite",
+            PropertyInfo spriteProperty = proto.GetType().GetProperty("iconSprite",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             // The field is only searched for when no property of that name exists.
-            FieldInfo sf = sp == null ? FindField(proto.GetType(), "iconSprite") : null;
-            Sprite v = null;
+            FieldInfo spriteField = spriteProperty == null ? FindField(proto.GetType(), "iconSprite") : null;
+            Sprite sprite = null;
             try
             {
-                if (sp != null) v = sp.GetValue(proto, null) as Sprite;
-                else if (sf != null) v = sf.GetValue(proto) as Sprite;
+                if (spriteProperty != null) sprite = spriteProperty.GetValue(proto, null) as Sprite;
+                else if (spriteField != null) sprite = spriteField.GetValue(proto) as Sprite;
             }
             catch (Exception ex)
             {
                 Log.LogWarning("PING icon: reading the sprite failed: " + ex.Message);
             }
-            string ti = "-";
-            if (v != null && v.texture != null)
-                ti = v.texture.width + "x" + v.texture.height + ", format "
-                   + v.texture.format + ", mips " + v.texture.mipmapCount + ", rect " + v.rect;
-            Log.LogInfo("PING icon [" + label + "]: path='" + path + "', member found=" + (sp != null || sf != null)
-                + ", sprite=" + (v != null ? v.name : "null") + ", texture=" + ti + ".");
+            string textureInfo = "-";
+            if (sprite != null && sprite.texture != null)
+                textureInfo = sprite.texture.width + "x" + sprite.texture.height + ", format "
+                   + sprite.texture.format + ", mips " + sprite.texture.mipmapCount + ", rect " + sprite.rect;
+            Log.LogInfo("PING icon [" + label + "]: path='" + path + "', member found=" + (spriteProperty != null || spriteField != null)
+                + ", sprite=" + (sprite != null ? sprite.name : "null") + ", texture=" + textureInfo + ".");
         }
 
         /// <summary>Best-effort field assignment via reflection; a missing field is silently skipped.</summary>

@@ -22,10 +22,10 @@ namespace PingMod
             try
             {
                 PrefabDesc desc = PingPlugin.PingItem?.prefabDesc;
-                ObjectRenderer ro = (desc == null || GameMain.gpuiManager == null) ? null
+                ObjectRenderer renderer = (desc == null || GameMain.gpuiManager == null) ? null
                     : GameMain.gpuiManager.GetObjectRenderer(desc.modelIndex);
-                if (ro == null || ro.lodBatches == null || ro.lodBatches.Length == 0
-                    || ro.lodBatches[0] == null)
+                if (renderer == null || renderer.lodBatches == null || renderer.lodBatches.Length == 0
+                    || renderer.lodBatches[0] == null)
                 {
                     PingPlugin.Log.LogInfo("PING render batch: not available yet.");
                     return;
@@ -41,19 +41,19 @@ namespace PingMod
                 // Logs the features of the LOD0 mesh.
                 if (desc.lodMeshes != null && desc.lodMeshes.Length > 0 && desc.lodMeshes[0] != null)
                 {
-                    Mesh slotMesh = desc.lodMeshes[0];
+                    Mesh lodMesh = desc.lodMeshes[0];
                     PingPlugin.Log.LogInfo(string.Format(
                         "PING lod mesh: vertices={0}, bounds center={1}, size={2}, cullingHeight={3}.",
-                        slotMesh.vertexCount, slotMesh.bounds.center, slotMesh.bounds.size,
+                        lodMesh.vertexCount, lodMesh.bounds.center, lodMesh.bounds.size,
                         desc.cullingHeight));
                 }
 
-                BatchRenderer b = ro.lodBatches[0];
-                int subMeshes = b.mesh != null ? b.mesh.subMeshCount : -1;
-                int mats = b.materials != null ? b.materials.Length : -1;
+                BatchRenderer batch = renderer.lodBatches[0];
+                int subMeshes = batch.mesh != null ? batch.mesh.subMeshCount : -1;
+                int mats = batch.materials != null ? batch.materials.Length : -1;
                 PingPlugin.Log.LogInfo(
                     string.Format("PING render batch: lodBatches={0}, subMeshes={1}, materials={2}, ",
-                        ro.lodBatches.Length, subMeshes, mats) +
+                        renderer.lodBatches.Length, subMeshes, mats) +
                     string.Format("castShadow={0}, recvShadow={1}, lodMeshSubMeshes={2}.",
                         desc.castShadow, desc.recvShadow,
                         (desc.lodMeshes != null && desc.lodMeshes.Length > 0 && desc.lodMeshes[0] != null)

@@ -287,21 +287,21 @@ namespace PingMod.UI
 
         private RowView BuildRow(RectTransform parent, int index)
         {
-            var view = new RowView();
+            var row = new RowView();
             // Rows are 2 px shorter than the step to leave gaps, and 8 px narrower to leave room
             // for the scroll thumb.
             var rect = NewRect("row-" + index, parent, 0f, index * RowHeight, ListWidth - 8f, RowHeight - 2f);
-            view.root = rect.gameObject;
+            row.root = rect.gameObject;
 
-            view.background = AddImage(rect, index % 2 == 0 ? RowEven : RowOdd, true);
+            row.background = AddImage(rect, index % 2 == 0 ? RowEven : RowOdd, true);
             var button = rect.gameObject.AddComponent<Button>();
-            button.targetGraphic = view.background;
+            button.targetGraphic = row.background;
             button.transition = Selectable.Transition.None;
 
             var tint = rect.gameObject.AddComponent<PingHoverTint>();
-            tint.image = view.background;
+            tint.image = row.background;
             tint.normal = index % 2 == 0 ? RowEven : RowOdd;
-            view.tint = tint;
+            row.tint = tint;
 
             // The loop index is copied so each listener keeps its own row number.
             var rowIndex = index;
@@ -311,12 +311,12 @@ namespace PingMod.UI
             // Leaving any row clears the status line, which also wipes a reason shown by a click.
             hover.onExit = () => ShowStatus("", false);
 
-            view.portalIcon = AddImage(NewRect("portal", rect, 6f, 3f, 20f, 20f), Color.white, false);
-            view.portalIcon.sprite = portalSprite;
-            view.nameText = AddText(NewRect("name", rect, 34f, 0f, 270f, 24f), "", 16, TextNormal, TextAnchor.MiddleLeft);
-            view.distText = AddText(NewRect("dist", rect, 306f, 0f, 100f, 24f), "", 14, TextNormal, TextAnchor.MiddleRight);
-            view.costText = AddText(NewRect("cost", rect, 412f, 0f, 104f, 24f), "", 14, TextNormal, TextAnchor.MiddleRight);
-            return view;
+            row.portalIcon = AddImage(NewRect("portal", rect, 6f, 3f, 20f, 20f), Color.white, false);
+            row.portalIcon.sprite = portalSprite;
+            row.nameText = AddText(NewRect("name", rect, 34f, 0f, 270f, 24f), "", 16, TextNormal, TextAnchor.MiddleLeft);
+            row.distText = AddText(NewRect("dist", rect, 306f, 0f, 100f, 24f), "", 14, TextNormal, TextAnchor.MiddleRight);
+            row.costText = AddText(NewRect("cost", rect, 412f, 0f, 104f, 24f), "", 14, TextNormal, TextAnchor.MiddleRight);
+            return row;
         }
 
         // ----------------------------------------------------------------- ui helpers
