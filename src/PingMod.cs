@@ -70,7 +70,7 @@ namespace PingMod
         private const int RECIPE_SECONDS = 40;
         private const float PODIUM_RADIUS = 3f;
         private const float GATE_MARGIN = 2f;        // world-space player-to-gate distance
-        public static float GateRange => 5f;
+        public static float GateRange => PODIUM_RADIUS + GATE_MARGIN;
         public static bool RequirePaired => true;
 
         // Window opacity factor from the config slider.
@@ -261,7 +261,7 @@ namespace PingMod
             if (customPrefab != null && PingItem != null)
             {
                 PingItem.IconPath = CUSTOM_ICON_PATH;
-                Log.LogInfo("PING: item icon path set to 'assets/pingmod/icon'.");
+                Log.LogInfo($"PING: item icon path set to '{CUSTOM_ICON_PATH}'.");
             }
 
             PingModel = ProtoRegistry.RegisterModel(
@@ -773,7 +773,7 @@ namespace PingMod
             foreach (string n in names)
             {
                 // Names are tried in the given order, so the earliest name that exists wins.
-                FieldInfo f = type.GetField(n, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo f = type.GetField(n, AnyInstance);
                 if (f != null) return f;
             }
             return null;
@@ -784,8 +784,7 @@ namespace PingMod
         internal static void LogIcon(string label, object proto, string path)
         {
             if (proto == null) return;
-            PropertyInfo spriteProperty = proto.GetType().GetProperty("iconSprite",
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            PropertyInfo spriteProperty = proto.GetType().GetProperty("iconSprite", AnyInstance);
             // The field is only searched for when no property of that name exists.
             FieldInfo spriteField = spriteProperty == null ? FindField(proto.GetType(), "iconSprite") : null;
             Sprite sprite = null;

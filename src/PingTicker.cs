@@ -108,7 +108,7 @@ namespace PingMod
             }
 
             EntityData entity = factory.entityPool[entityId];
-            if (entity.id != entityId || entity.protoId != 3500)
+            if (entity.id != entityId || entity.protoId != PingPlugin.PING_ITEM_ID)
             {
                 return null;
             }
@@ -174,7 +174,7 @@ namespace PingMod
             }
 
             EntityData entity = factory.entityPool[entityId];
-            if (entity.id != entityId || entity.protoId != 3500)
+            if (entity.id != entityId || entity.protoId != PingPlugin.PING_ITEM_ID)
             {
                 return false;
             }
@@ -310,7 +310,7 @@ namespace PingMod
             // Slots from 1 up to entityCursor are scanned; slot 0 is never a portal.
             for (int entityId = 1; entityId < factory.entityCursor; entityId++)
             {
-                if (pool[entityId].id != entityId || pool[entityId].protoId != 3500)
+                if (pool[entityId].id != entityId || pool[entityId].protoId != PingPlugin.PING_ITEM_ID)
                 {
                     continue;
                 }
@@ -363,7 +363,7 @@ namespace PingMod
             EntityData[] pool = factory.entityPool;
             for (int entityId = 1; entityId < factory.entityCursor; entityId++)
             {
-                if (pool[entityId].id == entityId && pool[entityId].protoId == 3500)
+                if (pool[entityId].id == entityId && pool[entityId].protoId == PingPlugin.PING_ITEM_ID)
                 {
                     portalIds.Add(entityId);
                 }
@@ -373,9 +373,9 @@ namespace PingMod
             {
                 try
                 {
-                    int protoId = 3500;
+                    int protoId = PingPlugin.PING_ITEM_ID;
                     factory.DismantleFinally(player, entityId, ref protoId);
-                    player.TryAddItemToPackage(3500, 1, 0, true);
+                    player.TryAddItemToPackage(PingPlugin.PING_ITEM_ID, 1, 0, true);
                     PingPlugin.Log.LogInfo(string.Format(
                         "PING: portal dismantled (planet {0}, entity {1}) and returned to the inventory.",
                         factory.planetId, entityId));
@@ -602,7 +602,7 @@ namespace PingMod
             recipeChecked = true;
             GameHistoryData history = GameMain.history;
             int recipeId = PingPlugin.PingRecipe.ID;
-            if (history.TechUnlocked(1512) && !history.RecipeUnlocked(recipeId))
+            if (history.TechUnlocked(PingPlugin.UNLOCK_TECH_ID) && !history.RecipeUnlocked(recipeId))
             {
                 history.UnlockRecipe(recipeId);
                 PingPlugin.Log.LogInfo("PING: recipe unlocked retroactively (tech already researched in this save).");
