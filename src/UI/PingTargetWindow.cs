@@ -722,7 +722,7 @@ namespace PingMod.UI
             }
             // The ratio is computed in double and clamped to 0..1. A maximum of zero or below
             // shows an empty bar instead of dividing by zero.
-            var ratio = max > 0 ? Mathf.Clamp01((float)((double)stored / (double)max)) : 0f;
+            var ratio = max > 0 ? Mathf.Clamp01((float)((double)stored / max)) : 0f;
             energyFill.sizeDelta = new Vector2(ListWidth * ratio, 20f);
             // Example: stored 1.5e9 J with max 4e9 J reads "1.50 / 4.0 GJ  (38%)".
             var text = (stored / 1e9).ToString("F2") + " / " + (max / 1e9).ToString("F1") + " GJ  (" + (ratio * 100f).ToString("F0") + "%)";
