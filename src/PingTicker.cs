@@ -7,7 +7,7 @@ namespace PingMod
 {
     public static partial class PingTicker
     {
-        private const double UnitsPerLightYear = 2.400000e6;
+        private const double UnitsPerLightYear = 2.4e6;
         private const double MinimumCostJoules = 192000000.0;
         private const long SyncIntervalTicks = 60;
 
